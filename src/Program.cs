@@ -251,7 +251,9 @@ namespace MasterpieceSaver
     // ------------------------------------------------------------------
     internal static class Updater
     {
-        private const string MetBase = "https://collectionapi.metmuseum.org/public/collection/v1";
+        // MET_API_BASE, when set, points the grow at another server (the stand-in in stubs/MetApi).
+        private static readonly string MetBase = Environment.GetEnvironmentVariable("MET_API_BASE")
+            ?? "https://collectionapi.metmuseum.org/public/collection/v1";
         private const int MaxEdge = 1920;
 
         private static string LogPath { get { return Path.Combine(Program.DataDir, "update.log"); } }

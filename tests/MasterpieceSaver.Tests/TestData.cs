@@ -27,19 +27,23 @@ namespace MasterpieceSaver.Tests
             return root;
         }
 
-        /// <summary>Starts the built exe under mono as a user does, with its data in root.</summary>
-        public static Process StartExe(string root, string args)
+        /// <summary>
+        /// Starts the built exe under mono as a user does, with its data in root and, when given,
+        /// MET_API_BASE.
+        /// </summary>
+        public static Process StartExe(string root, string args, string metBase = null)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterpieceSaver.exe");
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
             psi.UseShellExecute = false;
             psi.EnvironmentVariables["XDG_CONFIG_HOME"] = root;
+            if (metBase != null) psi.EnvironmentVariables["MET_API_BASE"] = metBase;
             return Process.Start(psi);
         }
 
-        public static void RunExe(string root, string args)
+        public static void RunExe(string root, string args, string metBase = null)
         {
-            using (Process p = StartExe(root, args))
+            using (Process p = StartExe(root, args, metBase))
             {
                 Assert.True(p.WaitForExit(60000), "exe did not end: " + args);
             }
