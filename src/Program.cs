@@ -134,9 +134,10 @@ namespace MasterpieceSaver
             {
                 // The grow rewrites art.json and images on disk while this run keeps the list
                 // already loaded above, so a newly added painting appears from the next launch.
-                // IsBackground lets the process exit without waiting for a slow download.
+                // IsBackground lets the process exit without waiting for a slow download. With
+                // nothing to show, a foreground thread keeps the process alive until the grow ends.
                 var t = new Thread(delegate() { Updater.RunDailyGrow(); });
-                t.IsBackground = true;
+                t.IsBackground = coll.Count > 0;
                 t.Priority = ThreadPriority.BelowNormal;
                 t.Start();
             }

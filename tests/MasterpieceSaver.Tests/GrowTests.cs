@@ -105,6 +105,17 @@ namespace MasterpieceSaver.Tests
             Assert.Equal(2, Directory.GetFiles(Program.ImagesDir, "placeholder*").Length);
         }
 
+        [Fact]
+        public void SaverWithNothingToShowStillGrowsBeforeItEnds()
+        {
+            string root = TestData.NewRoot();
+            Seeder.EnsureSeeded();
+            foreach (string f in Directory.GetFiles(Program.ImagesDir)) File.Delete(f);
+
+            TestData.RunExe(root, "/s", _met.Base);
+            Assert.StartsWith("met", Program.LoadArtworks().Single().File);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
