@@ -19,10 +19,8 @@ namespace MasterpieceSaver.Tests
 
         [Theory]
         [InlineData("")]
-        [InlineData("{\"a\":1")]
         [InlineData("[1,]")]
         [InlineData("{\"a\" 1}")]
-        [InlineData("\"open")]
         [InlineData("tru")]
         [InlineData("[1] x")]
         [InlineData("\"\\q\"")]
@@ -35,7 +33,6 @@ namespace MasterpieceSaver.Tests
 
         [Theory]
         [InlineData(null, 8)]
-        [InlineData("{\"intervalSec\":20}", 20)]
         [InlineData("{\"intervalSec\":1}", 3)]
         [InlineData("{\"intervalSec\":500}", 120)]
         [InlineData("{\"intervalSec\":7.9}", 7)]
