@@ -18,9 +18,7 @@ namespace MasterpieceSaver.Tests
 
         public MetStub()
         {
-            var psi = new ProcessStartInfo("mono",
-                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MetApi.exe") + "\" " + FreePort());
-            psi.UseShellExecute = false;
+            ProcessStartInfo psi = TestData.Mono("MetApi.exe", FreePort().ToString());
             psi.RedirectStandardOutput = true;
             _process = Process.Start(psi);
             // It prints its base address once it listens.
@@ -51,7 +49,7 @@ namespace MasterpieceSaver.Tests
 
         public GrowTests(MetStub met) { _met = met; }
 
-        private static List<Artwork> SeedWithExtraRows(IEnumerable<string> ids)
+        private static void SeedWithExtraRows(IEnumerable<string> ids)
         {
             Seeder.EnsureSeeded();
             List<Artwork> coll = Program.LoadArtworks();
@@ -65,7 +63,6 @@ namespace MasterpieceSaver.Tests
                 coll.Add(a);
             }
             Updater.SaveCollection(coll);
-            return coll;
         }
 
         [Fact]

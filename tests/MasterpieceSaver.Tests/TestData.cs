@@ -33,12 +33,19 @@ namespace MasterpieceSaver.Tests
         /// </summary>
         public static Process StartExe(string root, string args, string metBase = null)
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterpieceSaver.exe");
-            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
-            psi.UseShellExecute = false;
+            ProcessStartInfo psi = Mono("MasterpieceSaver.exe", args);
             psi.EnvironmentVariables["XDG_CONFIG_HOME"] = root;
             if (metBase != null) psi.EnvironmentVariables["MET_API_BASE"] = metBase;
             return Process.Start(psi);
+        }
+
+        /// <summary>Start info for an exe of the test's output folder, run under mono.</summary>
+        public static ProcessStartInfo Mono(string exe, string args)
+        {
+            var psi = new ProcessStartInfo("mono",
+                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + args);
+            psi.UseShellExecute = false;
+            return psi;
         }
 
         public static void RunExe(string root, string args, string metBase = null)
