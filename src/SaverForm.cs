@@ -51,7 +51,6 @@ namespace MasterpieceSaver
                 // While a painting is held nothing changes, so only fades and their start repaint.
                 if (_fading || _clock.ElapsedMilliseconds - _phaseStart >= _holdMs) Invalidate();
             };
-            Reset();
         }
 
         /// <summary>
@@ -63,6 +62,13 @@ namespace MasterpieceSaver
             var bmp = new Bitmap(width, height);
             using (Graphics g = Graphics.FromImage(bmp)) DrawFrame(g, width, height, atMs);
             return bmp;
+        }
+
+        // The first painting is loaded here and by RenderShot, so /shot loads it only once.
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            Reset();
         }
 
         protected override void OnShown(EventArgs e)
