@@ -426,7 +426,7 @@ namespace MasterpieceSaver
             try
             {
                 using (var ms = new MemoryStream(bytes))
-                using (System.Drawing.Image src = System.Drawing.Image.FromStream(ms))
+                using (Image src = Image.FromStream(ms))
                 {
                     int sw = src.Width, sh = src.Height;
                     double scale = 1.0;
@@ -440,9 +440,9 @@ namespace MasterpieceSaver
                     int nw = Math.Max(1, (int)(sw * scale));
                     int nh = Math.Max(1, (int)(sh * scale));
 
-                    using (var bmp = new System.Drawing.Bitmap(nw, nh, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
+                    using (var bmp = new Bitmap(nw, nh, PixelFormat.Format24bppRgb))
                     {
-                        using (var g = System.Drawing.Graphics.FromImage(bmp))
+                        using (var g = Graphics.FromImage(bmp))
                         {
                             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                             g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
@@ -452,7 +452,7 @@ namespace MasterpieceSaver
                         // JPEG via the GDI+ encoder at quality 88.
                         ImageCodecInfo enc = GetJpegEncoder();
                         // Without the codec lookup the default JPEG quality is used.
-                        if (enc == null) { bmp.Save(outPath, System.Drawing.Imaging.ImageFormat.Jpeg); return true; }
+                        if (enc == null) { bmp.Save(outPath, ImageFormat.Jpeg); return true; }
                         using (var encParams = new EncoderParameters(1))
                         {
                             encParams.Param[0] = new EncoderParameter(
@@ -474,7 +474,7 @@ namespace MasterpieceSaver
         {
             foreach (ImageCodecInfo ici in ImageCodecInfo.GetImageEncoders())
             {
-                if (ici.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid)
+                if (ici.FormatID == ImageFormat.Jpeg.Guid)
                     return ici;
             }
             return null;
